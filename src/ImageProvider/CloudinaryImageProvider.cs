@@ -6,13 +6,11 @@ using AdaptiveImages.Configuration;
 using AdaptiveImages.Core;
 using AdaptiveImages.Helpers;
 using AdaptiveImages.Providers;
-using EPiServer.Cms.Shell;
 using EPiServer.Framework.Cache;
 using EPiServer.Framework.Localization;
 using EPiServer.Logging;
 using EPiServer.Security;
 using EPiServer.ServiceLocation;
-using EPiServer.Web;
 using Newtonsoft.Json;
 
 namespace AdaptiveImages.Cloudinary.ImageProvider
