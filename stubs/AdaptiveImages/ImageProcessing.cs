@@ -8,7 +8,8 @@ public static class ReduceToFilesize
     private const int LowestQuality = 10;
 
     /// <summary>
-    /// Re-encodes an image as JPEG, first lowering the quality, then the size, until it is at most maxKb kilobytes
+    /// Re-encodes an image as JPEG, first lowering the quality, then the size, until it is at most maxKb kilobytes;
+    /// the stream returned is positioned after what was written
     /// </summary>
     public static Task<Stream> Async(Stream image, int maxKb) => Task.Run<Stream>(() =>
     {
@@ -21,7 +22,9 @@ public static class ReduceToFilesize
             if (data.Size <= maxKb * 1024L || (quality == LowestQuality && bitmap.Width == 1 && bitmap.Height == 1))
             {
                 bitmap.Dispose();
-                return new MemoryStream(data.ToArray());
+                var result = new MemoryStream();
+                data.SaveTo(result);
+                return result;
             }
 
             if (quality > LowestQuality)
