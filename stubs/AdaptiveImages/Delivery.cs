@@ -11,7 +11,7 @@ public interface IAdaptiveImageUrlBuilder
 
 public class DefaultUrlBuilder : IAdaptiveImageUrlBuilder
 {
-    public virtual string GetImageUrl(ImageRenderSettings renderSettings)
+    public string GetImageUrl(ImageRenderSettings renderSettings)
     {
         var image = renderSettings.Image;
         var url = $"/adaptiveimages/{Uri.EscapeDataString(image.Provider ?? "")}/{Uri.EscapeDataString(image.Id ?? "")}";

@@ -21,10 +21,10 @@ public interface IImageProvider
 }
 
 [Flags]
-public enum ImageProviderOptionCapability { None = 0, Refreshing = 1, Searching = 2, ListingWithoutCriteria = 4, Uploading = 8, Updating = 16 }
+public enum ImageProviderOptionCapability { Refreshing = 1, Searching = 2, ListingWithoutCriteria = 4, Uploading = 8, Updating = 16 }
 
 [Flags]
-public enum ImageProviderMetaDataProperty { None = 0, author = 1, description = 2, caption = 4 }
+public enum ImageProviderMetaDataProperty { author = 1, description = 2, caption = 4 }
 
 public interface IImageProviderOption
 {
@@ -83,10 +83,7 @@ public class ImageProviderAssetData : IImageProviderAssetData
     public string MimeType { get; set; }
 }
 
-public class ImageProviderException(IImageProvider provider, string message) : Exception(message)
-{
-    public IImageProvider Provider { get; } = provider;
-}
+public class ImageProviderException(IImageProvider provider, string message) : Exception($"{provider.Name}: {message}");
 
 /// <summary>
 /// Assets kept in the CMS cache, by provider and id

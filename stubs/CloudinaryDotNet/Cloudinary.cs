@@ -7,11 +7,14 @@ using SkiaSharp;
 
 namespace CloudinaryDotNet;
 
-public class Account(string cloud, string apiKey, string apiSecret)
+public class Account
 {
-    public string Cloud { get; } = cloud;
-    public string ApiKey { get; } = apiKey;
-    public string ApiSecret { get; } = apiSecret;
+    /// <summary>
+    /// The cloud in this process checks no key or secret
+    /// </summary>
+    public Account(string cloud, string apiKey, string apiSecret) => Cloud = cloud;
+
+    public string Cloud { get; }
 }
 
 public class Api(Account account)
@@ -39,9 +42,9 @@ public class Url(string cloud)
     private bool _secure;
     private Transformation _transformation;
 
-    public Url Secure(bool secure = true)
+    public Url Secure()
     {
-        _secure = secure;
+        _secure = true;
         return this;
     }
 
