@@ -107,16 +107,17 @@ public class Cloudinary(Account account)
             return Task.FromResult(new ImageUploadResult { StatusCode = HttpStatusCode.BadRequest, Error = new Error { Message = "Missing or empty file" } });
         }
 
+        var bytes = content.ToArray();
         var name = parameters.File.Name ?? "";
         var id = parameters.UseFilename ? Path.GetFileNameWithoutExtension(name) : Guid.NewGuid().ToString("N")[..20];
-        using var codec = SKCodec.Create(new MemoryStream(content.ToArray()));
+        using var codec = SKCodec.Create(new MemoryStream(bytes));
         var resource = new StoredResource
         {
             PublicId = string.IsNullOrWhiteSpace(parameters.Folder) ? id : parameters.Folder.TrimEnd('/') + "/" + id,
             FileName = name,
             Format = codec == null ? Path.GetExtension(name).TrimStart('.').ToLowerInvariant()
                 : codec.EncodedFormat == SKEncodedImageFormat.Jpeg ? "jpg" : codec.EncodedFormat.ToString().ToLowerInvariant(),
-            Bytes = content.ToArray(),
+            Bytes = bytes,
             Width = codec?.Info.Width ?? 0,
             Height = codec?.Info.Height ?? 0,
             Tags = parameters.Tags?.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries).ToList() ?? []
