@@ -98,6 +98,7 @@ public class JobTests
     {
         var provider = Site.Start();
         var uploaded = await provider.Upload("shop", "red car", "red", "car");
+        await provider.GetAsync(uploaded.Id);
 
         var asset = await provider.UpdateAsync(new ImageProviderAsset { Id = uploaded.Id, Name = "blue car", Description = "painted", Filename = "blue.png", Keywords = ["blue"] });
 

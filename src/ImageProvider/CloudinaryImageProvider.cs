@@ -529,7 +529,8 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 
 			_cloudinary.Context(contextCommand);
 
-			// The asset is read back after the update; a cached copy is returned if one exists.
+			// The asset is read back after the update, past the copy cached before it.
+			ImageProviderAssetCache.RemoveAssetFromCache(metadata.Id, Name);
 			var result = await GetAsync(metadata.Id);
 
 			return result;

@@ -98,6 +98,9 @@ public static class ImageProviderAssetCache
     public static void AddAssetToCache(IImageProviderAsset asset) =>
         new Injected<ISynchronizedObjectInstanceCache>().Service.Insert(Key(asset.Id, asset.Provider), asset, new(Timeout, CacheTimeoutType.Sliding));
 
+    public static void RemoveAssetFromCache(string id, string provider) =>
+        new Injected<ISynchronizedObjectInstanceCache>().Service.Remove(Key(id, provider));
+
     private static string Key(string id, string provider) => $"imageprovider_asset_{provider}_{id}";
 }
 

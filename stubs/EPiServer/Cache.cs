@@ -15,6 +15,7 @@ public interface ISynchronizedObjectInstanceCache
 {
     object Get(string key);
     void Insert(string key, object value, CacheEvictionPolicy evictionPolicy);
+    void Remove(string key);
 }
 
 public class MemoryObjectInstanceCache : ISynchronizedObjectInstanceCache
@@ -27,4 +28,6 @@ public class MemoryObjectInstanceCache : ISynchronizedObjectInstanceCache
         _cache.Set(key, value, evictionPolicy.TimeoutType == CacheTimeoutType.Sliding
             ? new MemoryCacheEntryOptions { SlidingExpiration = evictionPolicy.Timeout }
             : new MemoryCacheEntryOptions { AbsoluteExpirationRelativeToNow = evictionPolicy.Timeout });
+
+    public void Remove(string key) => _cache.Remove(key);
 }
