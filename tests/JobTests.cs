@@ -139,6 +139,6 @@ public class JobTests
         Assert.Equal($"{Site.ApiHost}/{Site.CloudName}/image/upload/{uploaded.Id}.png", await provider.GetUrlAsync(uploaded.Id));
 
         provider.UrlSettings = new CloudinaryImageProviderUrlSettings { CustomHostname = true, Hostname = "img.example.com", ExcludeCloudName = true };
-        Assert.Equal("https://img.example.com/image/upload/shop/car", provider.GetResourceUrl("shop/car"));
+        Assert.Equal($"https://img.example.com/image/upload/{Site.CloudName}/car", provider.GetResourceUrl(Site.CloudName + "/car"));
     }
 }

@@ -339,10 +339,9 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 
 					if (UrlSettings.ExcludeCloudName)
 					{
-						// Removes the first "cloudname/" occurrence and every later one in the
-						// path, e.g. "/demo/image/upload/x" becomes "/image/upload/x" for cloud
-						// "demo".
-						builder.Path = builder.Path.Replace(_cloudName + "/", string.Empty);
+						// Removes the leading "cloudname/" segment only, e.g. "/demo/image/upload/x"
+						// becomes "/image/upload/x" for cloud "demo".
+						builder.Path = builder.Path.StartsWith("/" + _cloudName + "/") ? builder.Path.Substring(_cloudName.Length + 1) : builder.Path;
 					}
 
 					result = builder.Uri.ToString();
