@@ -11,17 +11,21 @@ namespace AdaptiveImages.Cloudinary.Tests;
 public class ProviderRuleTests
 {
     [Theory]
-    [InlineData("shop")]
-    [InlineData(null)]
-    public async Task Options_of_a_root_folder_or_a_single_root_folder_are_everything_and_its_subfolders(string rootFolder)
+    [InlineData("shop", true)]
+    [InlineData(null, true)]
+    [InlineData("shop", false)]
+    public async Task Options_of_a_root_folder_or_a_single_root_folder_are_everything_when_on_and_its_subfolders(string rootFolder, bool everything)
     {
         var provider = Site.Start(rootFolder: rootFolder);
+        provider.EverythingOption = everything;
         await provider.Upload("shop/shoes", "boot");
         await provider.Upload("shop/hats", "cap");
 
         var options = provider.Options.Cast<CloudinaryImageProviderOption>().ToList();
 
-        Assert.Equal(["Everything", "shoes", "hats"], options.Select(o => o.DisplayName));
+        Assert.Equal(new[] { "Everything", "shoes", "hats" }.Skip(everything ? 0 : 1), options.Select(o => o.DisplayName));
+        if (!everything)
+            return;
         Assert.Equal("folder:\"shop/*\" AND resource_type:image AND access_mode:public", options[0].SearchExpression);
         Assert.Empty(options[0].Children);
     }

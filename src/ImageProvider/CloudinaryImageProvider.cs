@@ -170,21 +170,21 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 
 				try
 				{
-					// With a root folder set, only the "Everything" entry and its direct
-					// subfolders are listed, and nothing at all is added when EverythingOption is
-					// off.
+					// With a root folder set, only the "Everything" entry (when EverythingOption is
+					// on) and the root folder's direct subfolders are listed.
 					if (!string.IsNullOrEmpty(RootFolder))
 					{
 						if (EverythingOption)
 						{
 							result.Add(GetProviderOption($"cloudinary_{Name}_all", _localization.Service.GetString("/cloudinaryDam/options/everything"), RootFolder, ignoreSubfolders: true, disableUploads: !EverythingOptionUploads));
-							var subFolders = _cloudinary.SubFolders(RootFolder);
-							if (HttpUtil.IsSuccessStatusCode(subFolders.StatusCode))
+						}
+
+						var subFolders = _cloudinary.SubFolders(RootFolder);
+						if (HttpUtil.IsSuccessStatusCode(subFolders.StatusCode))
+						{
+							foreach (var folder in subFolders.Folders)
 							{
-								foreach (var folder in subFolders.Folders)
-								{
-									result.Add(GetProviderOption("cloudinary_folder_" + folder.Path, folder.Name, folder.Path));
-								}
+								result.Add(GetProviderOption("cloudinary_folder_" + folder.Path, folder.Name, folder.Path));
 							}
 						}
 					}
