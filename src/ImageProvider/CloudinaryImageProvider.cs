@@ -436,15 +436,11 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 			{
 				// Skip results for previous pages
 				var resultsToSkip = (searchResultPage.Value - 1) * searchResultPageSize;
-				// When fewer results exist than the skip count, the whole list is kept rather than
-				// returning an empty page.
-				if (resultsToSkip <= resources.Count)
+				// When fewer results exist than the skip count, the page is empty.
+				resources = resources.Skip(resultsToSkip).ToList();
+				if (resources.Count > searchResultPageSize)
 				{
-					resources = resources.Skip(resultsToSkip).ToList();
-					if (resources.Count > searchResultPageSize)
-					{
-						resources = resources.Take(searchResultPageSize).ToList();
-					}
+					resources = resources.Take(searchResultPageSize).ToList();
 				}
 			}
 
