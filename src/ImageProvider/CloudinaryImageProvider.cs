@@ -341,7 +341,10 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 					{
 						// Removes the leading "cloudname/" segment only, e.g. "/demo/image/upload/x"
 						// becomes "/image/upload/x" for cloud "demo".
-						builder.Path = builder.Path.StartsWith("/" + _cloudName + "/") ? builder.Path.Substring(_cloudName.Length + 1) : builder.Path;
+						if (builder.Path.StartsWith("/" + _cloudName + "/"))
+						{
+							builder.Path = builder.Path.Substring(_cloudName.Length + 1);
+						}
 					}
 
 					result = builder.Uri.ToString();
