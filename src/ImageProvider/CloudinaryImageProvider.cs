@@ -520,7 +520,7 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 					"alt=" + metadata.Description,
 					"caption=" + metadata.Name,
                     ORIGINAL_FILENAME_METADATA_FIELDNAME + '=' + metadata.Filename,
-					"ai_modifiedBy=" + PrincipalInfo.CurrentPrincipal?.Identity?.Name
+					MODIFIED_BY_METADATA_FIELDNAME + '=' + PrincipalInfo.CurrentPrincipal?.Identity?.Name
 				}),
 				PublicIds = idList
 			};
