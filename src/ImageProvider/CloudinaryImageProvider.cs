@@ -529,9 +529,7 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 
 			// The asset is read back after the update, past the copy cached before it.
 			ImageProviderAssetCache.RemoveAssetFromCache(metadata.Id, Name);
-			var result = await GetAsync(metadata.Id);
-
-			return result;
+			return await GetAsync(metadata.Id);
 		}
 
 		/// <inheritdoc />
@@ -616,9 +614,7 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 				? publicId + ".png"
 				: publicId;
 
-			var url = _cloudinary.Api.UrlImgUp.Transform(new Transformation().Width(150)).BuildUrl(resourcePublicId);
-
-			return url;
+			return _cloudinary.Api.UrlImgUp.Transform(new Transformation().Width(150)).BuildUrl(resourcePublicId);
 		}
 
 		/// <summary>
