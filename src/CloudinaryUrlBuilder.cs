@@ -49,11 +49,11 @@ public class CloudinaryUrlBuilder : IAdaptiveImageUrlBuilder
         var imagePixels = originalWidth * originalHeight;
         // A zero originalHeight yields an infinite or NaN aspect, so callers must pass a positive
         // height.
-        double originalAspect = (double)originalWidth / (double)originalHeight;
+        double originalAspect = (double)originalWidth / originalHeight;
 
         if (imagePixels > maxDimensions)
         {
-            int newWidth = (int)(Math.Sqrt((double)maxDimensions * originalAspect));
+            int newWidth = (int)Math.Sqrt(maxDimensions * originalAspect);
             int newHeight = (int)(newWidth / originalAspect);
             return new Tuple<int, int>(newWidth, newHeight);
         }

@@ -17,11 +17,11 @@ internal static class CloudinaryUrlHelpers
 
     // Calculates the relative width compared to the original image width
     public static string GetRelativeWidth(this ImageRenderSettings renderSettings, int width) =>
-        ToNormalizedDoubleString((decimal)width / (decimal)renderSettings.Image.Width);
+        ToNormalizedDoubleString((decimal)width / renderSettings.Image.Width);
 
     // Calculates the relative height compared to the original image height
     public static string GetRelativeHeight(this ImageRenderSettings renderSettings, int height) =>
-        ToNormalizedDoubleString((decimal)height / (decimal)renderSettings.Image.Height);
+        ToNormalizedDoubleString((decimal)height / renderSettings.Image.Height);
 
     // Calculates the relative X- and Y-coordinates for the cropping area compared to the original image size
     public static (string, string) GetRelativeCropPoints(this ImageRenderSettings renderSettings)

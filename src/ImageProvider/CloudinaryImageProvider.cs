@@ -471,7 +471,7 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 
 			_cache.Service.Insert(cacheKey, list ?? new List<IImageProviderAsset>(0), new(TimeSpan.FromSeconds(CacheTimeout), CacheTimeoutType.Sliding));
 
-			return list == null ? new List<IImageProviderAsset>(0) : list.Cast<IImageProviderAsset>().ToList();
+			return list == null ? new List<IImageProviderAsset>(0) : list.ToList();
 		}
 
 		/// <inheritdoc />
