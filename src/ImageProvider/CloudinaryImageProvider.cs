@@ -556,10 +556,10 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 				throw new ArgumentException("Image binary data was empty", nameof(payload));
 			}
 
-			var o = (CloudinaryImageProviderOption)providerOption;
+			var option = (CloudinaryImageProviderOption)providerOption;
 			var uploadParams = new ImageUploadParams
 			{
-				Folder	= o.Folder,
+				Folder	= option.Folder,
 				Context = new StringDictionary
 				{
 					new("alt", metadata.Description),
@@ -580,7 +580,7 @@ namespace AdaptiveImages.Cloudinary.ImageProvider
 
 			uploadParams.Context.Add(PROVIDER_METADATA_FIELDNAME, Name);
 
-			var uploadingEventArgs = new UploadingEventArgs(o, metadata, uploadParams);
+			var uploadingEventArgs = new UploadingEventArgs(option, metadata, uploadParams);
 
 			// Handlers may alter the upload parameters, and the altered parameters are what get
 			// uploaded.
